@@ -78,8 +78,7 @@ namespace NetworkMonitorApp
                     return;
                 }
 
-                // Only the counter is reset; rows from an earlier scan stay, so IDs can repeat
-                // until the table is cleared.
+                Packets.Clear();
                 packetCounter = 0;  // Reiniciar el contador
                 StartCapture(ipToScan);
                 ScanButton.IsEnabled = false;
