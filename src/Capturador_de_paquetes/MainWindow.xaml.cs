@@ -170,9 +170,9 @@ namespace NetworkMonitorApp
                 // synchronous, so the capture thread waits for each row.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    // Non-IPv4 frames are dropped without bumping the counter, so IDs stay
-                    // consecutive.
-                    if (ipv4Packet != null)
+                    // Non-IPv4 frames, and packets neither from nor to ipToScan, are dropped
+                    // without bumping the counter, so IDs stay consecutive.
+                    if (ipv4Packet != null && (ipv4Packet.SourceAddress.ToString() == ipToScan || ipv4Packet.DestinationAddress.ToString() == ipToScan))
                     {
                         var tcpPacket = packet.Extract<TcpPacket>();
                         var udpPacket = packet.Extract<UdpPacket>();
