@@ -81,6 +81,9 @@ namespace NetworkMonitorApp
                 Packets.Clear();
                 packetCounter = 0;  // Reiniciar el contador
                 StartCapture(ipToScan);
+                // StartCapture shows its own error; the buttons and status stay as they are.
+                if (device == null || !device.Started)
+                    return;
                 ScanButton.IsEnabled = false;
                 StopButton.IsEnabled = true;
                 UpdateStatus("Escaneando...");
@@ -166,9 +169,9 @@ namespace NetworkMonitorApp
                 var ipv4Packet = packet.Extract<IPv4Packet>();
 
                 // Packets is bound to the DataGrid, so rows must be added on the UI thread.
-                // packetCounter is also only touched there, so no lock is needed. Invoke is
-                // synchronous, so the capture thread waits for each row.
-                Application.Current.Dispatcher.Invoke(() =>
+                // packetCounter is also only touched there, so no lock is needed. InvokeAsync does
+                // not wait for the row, so StopCapture on the UI thread can join the capture thread.
+                Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     // Non-IPv4 frames, and packets neither from nor to ipToScan, are dropped
                     // without bumping the counter, so IDs stay consecutive.
